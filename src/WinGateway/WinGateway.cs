@@ -815,6 +815,10 @@ namespace WinGateway
             serialPort1.PortName = comName;
             try
             {
+                serialPort1.BaudRate = int.Parse(com_baud.Text);
+                serialPort1.DataBits = int.Parse(com_databits.Text);
+                serialPort1.Parity = (Parity)com_parity.SelectedIndex;
+                serialPort1.StopBits = (StopBits)com_stopbits.SelectedIndex;
                 serialPort1.Open();
             }
             catch { }
@@ -885,6 +889,7 @@ namespace WinGateway
             mCommon = new taldeRen.Common();
 
             mGatewaySn = "20161011001";
+            gw_sn.Text = mGatewaySn;
 
             server_addr.Text = mServerAddr;
             server_state.Text = "未连接";
@@ -898,6 +903,22 @@ namespace WinGateway
         }
 
         private Thread mConnectThread = null;
+
+        /// <summary>
+        /// 状态标签跟随 mTcpState
+        /// </summary>
+        private void Tcp_ShowState()
+        {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(Tcp_ShowState));
+            }
+            else
+            {
+                string[] stateNames = { "未连接", "已连接", "离线", "已上线" };
+                server_state.Text = stateNames[(int)mTcpState];
+            }
+        }
 
         public void Tcp_SendUartData(byte[] data, int dataLen)
         {
@@ -928,6 +949,7 @@ namespace WinGateway
             }
             catch (SocketException) { }
             mTcpState = TcpState_en.TCP_UNCONNECTED;
+            Tcp_ShowState();
             mLastCommunicate = Environment.TickCount;
             mLastConnectTime = Environment.TickCount;
             mLastOnlineTime = Environment.TickCount;
@@ -948,6 +970,7 @@ namespace WinGateway
                 mClientSocket.ReceiveTimeout = 1000;
                 mClientSocket.Connect(endPort);
                 mTcpState = TcpState_en.TCP_CONNECTED;
+                Tcp_ShowState();
                 mLastCommunicate = Environment.TickCount;
                 mLastOnlineTime = 0;
                 mLastKeepAliveTime = Environment.TickCount;
@@ -1042,6 +1065,7 @@ namespace WinGateway
                     if (resp.errorCode == 0)
                     {
                         mTcpState = TcpState_en.TCP_ONLINE;
+                        Tcp_ShowState();
                         mLastKeepAliveTime = Environment.TickCount;
                         AppendLog("网关已上线");
                     }
@@ -1058,6 +1082,7 @@ namespace WinGateway
                     else
                     {
                         mTcpState = TcpState_en.TCP_OFFLINE;
+                        Tcp_ShowState();
                         AppendLog("服务器丢失，错误码=" + resp.errorCode);
                     }
                     break;
