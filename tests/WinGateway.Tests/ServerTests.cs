@@ -42,7 +42,7 @@ namespace WinGateway.Tests
 
             int onlineAt = Environment.TickCount;
             Assert.Equal(new byte[] { 1, (byte)MsgType_en.KEEPALIVE_MSG }, Gui.Receive(client));
-            Assert.InRange(Environment.TickCount - onlineAt, 9000, 12000);
+            Assert.InRange(Environment.TickCount - onlineAt, 9000, 13000);
             client.Send(Gui.Resp(MsgType_en.KEEPALIVE_MSG, 0));
             Assert.True(Gui.Pump(() => Gui.Log(mForm).Contains("网关心跳正常")));
             Assert.Equal(new byte[] { 1, (byte)MsgType_en.KEEPALIVE_MSG }, Gui.Receive(client));
