@@ -703,8 +703,11 @@ namespace WinGateway
                 if (localUpgradeVerCode < remoteUpgradeVerCode)
                 {
                     ret = mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName);
-                    writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, remoteUpgradeVerCode, mRunDir + mIniName);
-                    writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
+                    if (ret)
+                    {
+                        writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, remoteUpgradeVerCode, mRunDir + mIniName);
+                        writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
+                    }
                 }
 
                 localAppVerCode = readIntValue(INI_VER_SECTION, APP_VERCODE_KEY, mRunDir + mIniName);
@@ -788,7 +791,7 @@ namespace WinGateway
             com_name.Items.Clear();
             for (int i = 1; i <= 255; i++)
             {
-                Uart_AddItem("com" + i.ToString(), existPorts);
+                Uart_AddItem("COM" + i.ToString(), existPorts);
             }
             if (com_name.Items.Count > 0)
             {
@@ -844,7 +847,12 @@ namespace WinGateway
             int offset = 0, count = 0, n;
             do
             {
-                n = serialPort1.BytesToRead;
+                if (offset == MSG_DATA_LEN)
+                {
+                    Tcp_SendUartData(mUartBuf, offset);
+                    offset = 0;
+                }
+                n = Math.Min(serialPort1.BytesToRead, MSG_DATA_LEN - offset);
                 if (n == 0) break;
                 byte[] rcvBuf = new byte[n];
                 count = serialPort1.Read(rcvBuf, 0, n);
@@ -877,7 +885,10 @@ namespace WinGateway
                     serialPort1.Write(data, 0, length);
                 }
             }
-            catch { }
+            catch (Exception err)
+            {
+                AppendLog("写串口失败，" + err.Message);
+            }
         }
         #endregion
 
@@ -936,7 +947,7 @@ namespace WinGateway
             {
                 AppendLog("UART TO TCP：" + mCommon.COM_Bytes2String(sendBuf, sendLen));
                 mClientSocket.Send(sendBuf, sendLen, SocketFlags.None);
-            }catch(SocketException){}
+            }catch(SocketException){}catch(ObjectDisposedException){}
         }
 
         private void Tcp_DisconnectServer()
@@ -978,6 +989,7 @@ namespace WinGateway
             }
             catch (SocketException )
             {
+                mClientSocket.Close();
                 AppendLog("连接服务器失败");
             }
             mLastConnectTime = Environment.TickCount;

@@ -29,19 +29,18 @@ namespace melvaVio
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream st = response.GetResponseStream();
-                Stream so = new FileStream(filePath, FileMode.Create);
-
-                int i = st.Read(buffer, 0, buffer.Length);    //这里是做接收数据读取到buff里面
-                while (i > 0)
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream st = response.GetResponseStream())
+                using (Stream so = new FileStream(filePath, FileMode.Create))
                 {
-                    Application.DoEvents();
-                    so.Write(buffer, 0, i);
-                    i = st.Read(buffer, 0, buffer.Length);    //这里是做接收数据读取到buff里面
+                    int i = st.Read(buffer, 0, buffer.Length);    //这里是做接收数据读取到buff里面
+                    while (i > 0)
+                    {
+                        Application.DoEvents();
+                        so.Write(buffer, 0, i);
+                        i = st.Read(buffer, 0, buffer.Length);    //这里是做接收数据读取到buff里面
+                    }
                 }
-                so.Close();
-                st.Close();
                 return true;
             }
             catch

@@ -86,10 +86,11 @@ namespace taldeRen
         public object COM_BytesToStruct(byte[] bytes, int byteCnt, Type type)
         {
             int size = Marshal.SizeOf(type);
-            size = Math.Min(size, byteCnt);
+            byte[] whole = new byte[size];
+            Array.Copy(bytes, whole, Math.Min(size, byteCnt));
 
             IntPtr buffer = Marshal.AllocHGlobal(size);
-            Marshal.Copy(bytes, 0, buffer, size);
+            Marshal.Copy(whole, 0, buffer, size);
             object stObj = Marshal.PtrToStructure(buffer, type);
             Marshal.FreeHGlobal(buffer);
             return stObj;

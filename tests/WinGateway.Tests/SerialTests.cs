@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
@@ -120,6 +121,20 @@ namespace WinGateway.Tests
                 Assert.True(Gui.Pump(() => GatewayPort().BytesToRead == 3, 5000));
                 mForm.serialPort1_DataReceived(null, null);
                 Assert.Equal(new byte[] { 1, (byte)MsgType_en.TRANS_ASKDATA_TYPE, 3, 0, 0xAA, 0xBB, 0xCC }, Gui.Receive(client));
+
+                // 超过一条消息 2000 字节的数据分两条发出
+                byte[] burst = Enumerable.Range(0, 2040).Select(i => (byte)i).ToArray();
+                mDevice.Write(burst, 0, burst.Length);
+                Assert.True(Gui.Pump(() => GatewayPort().BytesToRead == burst.Length, 5000));
+                mForm.serialPort1_DataReceived(null, null);
+                byte[] got = new byte[4 + 2000 + 4 + 40];
+                for (int n = 0; n < got.Length; )
+                {
+                    n += client.Receive(got, n, got.Length - n, SocketFlags.None);
+                }
+                byte[] expected = new byte[] { 1, (byte)MsgType_en.TRANS_ASKDATA_TYPE, 0xD0, 0x07 }.Concat(burst.Take(2000))
+                    .Concat(new byte[] { 1, (byte)MsgType_en.TRANS_ASKDATA_TYPE, 40, 0 }).Concat(burst.Skip(2000)).ToArray();
+                Assert.Equal(expected, got);
             }
         }
     }

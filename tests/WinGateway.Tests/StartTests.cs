@@ -39,6 +39,11 @@ namespace WinGateway.Tests
             Assert.Equal(msg.head.msgType, back.head.msgType);
             Assert.Equal(msg.dataLen, back.dataLen);
             Assert.Equal(msg.data, back.data);
+
+            MSG_DATA_ST shortMsg = (MSG_DATA_ST)common.COM_BytesToStruct(new byte[] { 1, 5, 1, 0, 0xEE }, 5, typeof(MSG_DATA_ST));
+            byte[] expected = new byte[2000];
+            expected[0] = 0xEE;
+            Assert.Equal(expected, shortMsg.data);
         }
     }
 }

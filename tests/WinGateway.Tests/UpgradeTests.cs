@@ -17,6 +17,7 @@ namespace WinGateway.Tests
         private static string mRunDir = Environment.CurrentDirectory + "/";
         private TcpListener mSite = new TcpListener(IPAddress.Loopback, 0);
         private Dictionary<string, byte[]> mFiles = new Dictionary<string, byte[]>();
+        private bool mCutOff;
 
         public UpgradeTests()
         {
@@ -51,7 +52,11 @@ namespace WinGateway.Tests
                         byte[] body;
                         string head = mFiles.TryGetValue(path, out body) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found";
                         body = body ?? new byte[0];
-                        byte[] headBytes = Encoding.ASCII.GetBytes(head + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        // mCutOff：分块传输在块的中途断开，下载出错
+                        byte[] headBytes = Encoding.ASCII.GetBytes(mCutOff
+                            ? head + "\r\nTransfer-Encoding: chunked\r\n\r\n" + (2 * body.Length).ToString("x") + "\r\n"
+                            : head + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                        mCutOff = false;
                         stream.Write(headBytes, 0, headBytes.Length);
                         stream.Write(body, 0, body.Length);
                     }
@@ -81,6 +86,9 @@ namespace WinGateway.Tests
         public void MissingIniIsTakenFromServerAndFailedDownloadChangesNothing()
         {
             mFiles["/pcTools/WinGateway/config.ini"] = Encoding.ASCII.GetBytes(Ini(1, 1, "1.0"));
+            mCutOff = true;
+            Gui.Open(Proxy());
+            Assert.False(mCutOff || File.Exists(mRunDir + "config.ini"));
             Gui.Open(Proxy());
             Assert.True(Gui.Pump(() => File.Exists(mRunDir + "config.ini")));
             Assert.Equal(Ini(1, 1, "1.0"), File.ReadAllText(mRunDir + "config.ini"));
