@@ -685,7 +685,6 @@ namespace WinGateway
 
         private void timerCheckVer_Tick(object sender, EventArgs e)
         {
-            bool ret;
             int localUpgradeVerCode, remoteUpgradeVerCode;
             int localAppVerCode, remoteAppVerCode;
 
@@ -702,8 +701,7 @@ namespace WinGateway
                 remoteUpgradeVerCode = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName_);
                 if (localUpgradeVerCode < remoteUpgradeVerCode)
                 {
-                    ret = mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName);
-                    if (ret)
+                    if (mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName))
                     {
                         writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, remoteUpgradeVerCode, mRunDir + mIniName);
                         writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
@@ -825,7 +823,7 @@ namespace WinGateway
                 serialPort1.Open();
             }
             catch { }
-            return serialPort1.IsOpen; ;
+            return serialPort1.IsOpen;
         }
 
         public bool Uart_Close()
@@ -942,7 +940,7 @@ namespace WinGateway
             Array.Copy(data, mMsgData.data, dataLen);
 
             int sendLen = Marshal.SizeOf(mMsgData.head) + Marshal.SizeOf(mMsgData.dataLen) + dataLen;
-            byte[] sendBuf = (byte[])mCommon.COM_StructToBytes(mMsgData);
+            byte[] sendBuf = mCommon.COM_StructToBytes(mMsgData);
             try
             {
                 AppendLog("UART TO TCP：" + mCommon.COM_Bytes2String(sendBuf, sendLen));
@@ -1005,12 +1003,10 @@ namespace WinGateway
             byte[] dev_sn = System.Text.Encoding.Default.GetBytes(mGatewaySn);
             Array.Copy(dev_sn, online.devSN, dev_sn.Length);
             IPHostEntry host = Dns.Resolve(Dns.GetHostName());
-            IPAddress ip = host.AddressList[0];
-            string localip = ip.ToString();
-            byte[] ip_addr = System.Text.Encoding.Default.GetBytes(localip);
+            byte[] ip_addr = System.Text.Encoding.Default.GetBytes(host.AddressList[0].ToString());
             Array.Copy(ip_addr, online.devIp, ip_addr.Length);
 
-            byte[] onlineMsg = (byte[])mCommon.COM_StructToBytes(online);
+            byte[] onlineMsg = mCommon.COM_StructToBytes(online);
             try
             {
                 AppendLog("网关上线：" + mCommon.COM_Bytes2String(onlineMsg, onlineMsg.Length));
@@ -1033,7 +1029,7 @@ namespace WinGateway
             keepAlive.head.verCode = MSG_VERSION_CODE;
             keepAlive.head.msgType = (byte)MsgType_en.KEEPALIVE_MSG;
 
-            byte[] keepAliveMsg = (byte[])mCommon.COM_StructToBytes(keepAlive);
+            byte[] keepAliveMsg = mCommon.COM_StructToBytes(keepAlive);
             try
             {
                 AppendLog("网关心跳：" + mCommon.COM_Bytes2String(keepAliveMsg, keepAliveMsg.Length));

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using taldeRen;
  
 
 namespace taldeRen
@@ -20,15 +19,15 @@ namespace taldeRen
         public UInt16 COM_Crc16(byte[] pBuf, int startPos, int len)
         {
             UInt16 crc;
-            int p = (startPos);
-            crc = (UInt16)0xFFFF;
+            int p = startPos;
+            crc = 0xFFFF;
             while (len-- > 0)
             {
                 crc = (UInt16)((crc >> 8) | (crc << 8));
                 crc ^= pBuf[p++];
-                crc = (UInt16)(crc ^ (((UInt16)(crc & 255)) >> 4));
+                crc = (UInt16)(crc ^ ((crc & 255) >> 4));
                 crc = (UInt16)(crc ^ (crc << 12));
-                crc = (UInt16)(crc ^ (((UInt16)(crc & 255)) << 5));
+                crc = (UInt16)(crc ^ ((crc & 255) << 5));
             }
             return crc;
         }
@@ -47,8 +46,7 @@ namespace taldeRen
             {
                 sb.AppendFormat("{0:x2} ", data[i]);
             }
-            string rxString = string.Format("RX: {0}", sb);
-            return rxString;
+            return string.Format("RX: {0}", sb);
         }
 
         /// <summary>
