@@ -31,7 +31,7 @@ namespace WinGateway
         private static string mUpgradeName = "upgrade.exe";
         private static string mAppName = "WinGateway.exe";
         private static string mIniName = "config.ini";
-        private static string mIniName_ = "config_.ini";
+        private static string mRemoteIniName = "config_.ini";
 
         public static int UART_BUF_LEN = 2048;
         public byte[] mUartBuf;
@@ -678,8 +678,8 @@ namespace WinGateway
 
         private void StartUpgradeProcess()
         {
-            string fileName = mAppUrl + '|' + mAppName + '|' + mIniName + '|' + mIniName_;
-            System.Diagnostics.Process.Start(mRunDir + mUpgradeName, fileName);
+            string upgradeArgs = mAppUrl + '|' + mAppName + '|' + mIniName + '|' + mRemoteIniName;
+            System.Diagnostics.Process.Start(mRunDir + mUpgradeName, upgradeArgs);
             appExit();
         }
 
@@ -690,26 +690,26 @@ namespace WinGateway
 
             timerCheckVer.Stop();
 
-            if (mUpgrade.downloadFile(mAppUrl, mIniName, mIniName_))
+            if (mUpgrade.downloadFile(mAppUrl, mIniName, mRemoteIniName))
             {
                 if (!File.Exists(mRunDir + mIniName))
                 {
-                    File.Copy(mRunDir + mIniName_, mRunDir + mIniName, true);
+                    File.Copy(mRunDir + mRemoteIniName, mRunDir + mIniName, true);
                 }
 
                 localUpgradeVerCode = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName);
-                remoteUpgradeVerCode = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName_);
+                remoteUpgradeVerCode = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mRemoteIniName);
                 if (localUpgradeVerCode < remoteUpgradeVerCode)
                 {
                     if (mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName))
                     {
                         writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, remoteUpgradeVerCode, mRunDir + mIniName);
-                        writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
+                        writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mRemoteIniName), mRunDir + mIniName);
                     }
                 }
 
                 localAppVerCode = readIntValue(INI_VER_SECTION, APP_VERCODE_KEY, mRunDir + mIniName);
-                remoteAppVerCode = readIntValue(INI_VER_SECTION, APP_VERCODE_KEY, mRunDir + mIniName_);
+                remoteAppVerCode = readIntValue(INI_VER_SECTION, APP_VERCODE_KEY, mRunDir + mRemoteIniName);
                 if (localAppVerCode < remoteAppVerCode)
                 {
                     if (DialogResult.Yes == MessageBox.Show("发现新版本，是否立即升级？", "询问", MessageBoxButtons.YesNo, MessageBoxIcon.Question))
@@ -970,14 +970,14 @@ namespace WinGateway
             if (Math.Abs(Environment.TickCount - mLastConnectTime) < TCP_CONNECT_INTERVAL) return;
             mClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IPAddress ipAddress = IPAddress.Parse(mServerAddr);
-            IPEndPoint endPort = new IPEndPoint(ipAddress, SERVER_TCP_LISTEN_PORT);
+            IPEndPoint endPoint = new IPEndPoint(ipAddress, SERVER_TCP_LISTEN_PORT);
 
             try
             {
                 mClientSocket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
                 mClientSocket.SendTimeout = 1000;
                 mClientSocket.ReceiveTimeout = 1000;
-                mClientSocket.Connect(endPort);
+                mClientSocket.Connect(endPoint);
                 mTcpState = TcpState_en.TCP_CONNECTED;
                 Tcp_ShowState();
                 mLastCommunicate = Environment.TickCount;

@@ -50,7 +50,7 @@ namespace taldeRen
         }
 
         /// <summary>
-        /// 结构体转换为字必须数组
+        /// 结构体转换为字节数组
         /// </summary>
         /// <param name="stObj"></param>
         /// <param name="bytes"></param>
