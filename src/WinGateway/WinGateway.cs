@@ -580,7 +580,7 @@ namespace WinGateway
             // 
             // serialPort1
             //
-            serialPort1.ReadBufferSize = 2048;
+            serialPort1.ReadBufferSize = UART_BUF_LEN;
             this.serialPort1.DataReceived += new SerialDataReceivedEventHandler(serialPort1_DataReceived);
             // 
             // WinGateway
